@@ -81,7 +81,7 @@ namespace Quest.VersionControl.TFS.V11
             {
                 // cbeActions allows free text, so with no list entry selected the typed text is
                 // used; otherwise the selected list value is used.
-                string action = cbeActions.SelectedIndex == -1 ? cbeActions.SelectedText : (string)cbeActions.EditValue;
+                string action = cbeActions.SelectedIndex == -1 ? cbeActions.Text : (string)cbeActions.EditValue;
 
                 // Option data is attached only when a work item is chosen; otherwise the base
                 // options go through unchanged.
@@ -311,15 +311,15 @@ namespace Quest.VersionControl.TFS.V11
         {
             // Typed actions are checked against the work item; if GetNextState throws, including
             // when no work item is selected, the next state is cleared.
-            if (!String.IsNullOrEmpty(this.cbeActions.SelectedText))
+            if (!String.IsNullOrEmpty(this.cbeActions.Text))
             {
                 try
                 {
                     this.teNextState.Text = this.workItem.
-                    GetNextState(this.cbeActions.SelectedText);
+                    GetNextState(this.cbeActions.Text);
                     // The action is saved as LastAction only after it yields a next state without
                     // throwing.
-                    this.properties.LastAction = this.cbeActions.SelectedText;
+                    this.properties.LastAction = this.cbeActions.Text;
                 }
                 catch
                 {

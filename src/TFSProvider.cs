@@ -1146,11 +1146,11 @@ namespace Quest.VersionControl.TFS.V11
             else if (changes.Length == 1)
             {
                 // folder deleted
-                revinfos.Add(Info(folder, null, true, Util.GetString(typeof(TFSProvider), "Deleted folder {0}")));
+                revinfos.Add(Info(folder, null, true, Util.GetString(typeof(TFSProvider), "Deleted folder {0}", folder)));
             }
             else
             {
-                revinfos.Add(Info(folder, null, false, Util.GetString(typeof(TFSProvider), "Failed to delete folder {0}")));
+                revinfos.Add(Info(folder, null, false, Util.GetString(typeof(TFSProvider), "Failed to delete folder {0}", folder)));
             }
             Commit(null, null);
             return revinfos;
@@ -1342,8 +1342,8 @@ namespace Quest.VersionControl.TFS.V11
 					}
 					else
 					{
-						// A missing file is reported with the folder as its name, not the file.
-						var info = Info(folder, folder, true, null);
+						// A missing file is reported under its own name.
+						var info = Info(folder, file, true, null);
 						info.Status = StatusType.DoesNotExist;
 						revinfos.Add(info);
 					}
