@@ -88,7 +88,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Browse_ListsFoldersAndFilesAndTellsWhatExists()
+		public void Browse_ListsFoldersAndFilesAndTellsWhatExistsUntilTheCacheIsCleared()
 		{
 			using (var s = new Session("browse"))
 			{
@@ -100,6 +100,10 @@ namespace Tests
 				Assert.False(s.Provider.FolderExists(s.Folder + "/none"));
 				Assert.True(s.Provider.FileExists(s.Folder + "/a.txt"));
 				Assert.False(s.Provider.FileExists(s.Folder + "/none.txt"));
+				s.Add("none.txt");
+				Assert.False(s.Provider.FileExists(s.Folder + "/none.txt"));
+				s.Provider.ClearCache(s.Folder, null);
+				Assert.True(s.Provider.FileExists(s.Folder + "/none.txt"));
 			}
 		}
 
@@ -164,10 +168,9 @@ namespace Tests
 				File.WriteAllText(file, "changed");
 				Dialogs.When("CheckInDialog", form =>
 				{
-					form.Find<ComboBox>("cbeQueries").SelectedIndex = 0;
-					var workItems = form.Find<ComboBox>("cbeWorkItems");
-					workItems.SelectedIndex = workItems.Items.Cast<object>().ToList().FindIndex(i => i.ToString().StartsWith("Totals are rounded wrong"));
-					form.Find<ComboBox>("cbeActions").SelectedIndex = 0;
+					form.Choose("cbeQueries", "Active Bugs");
+					form.Choose("cbeWorkItems", "Totals are rounded wrong");
+					form.Choose("cbeActions", "Microsoft.VSTS.Actions.Checkin");
 					form.Find<TextBox>("meComment").Text = "fixed rounding";
 					form.Press("sbtnOK");
 				});
@@ -271,6 +274,10 @@ namespace Tests
 				Assert.Equal(folder.Select(r => r.Revision), history.Select(r => r.Revision));
 				Assert.Equal(StatusType.CheckedOut, history[0].Status);
 				Assert.True(history[0].Locked);
+
+				IRevisionInfo missing = s.Provider.GetHistory(s.Folder, new List<string> { s.Path("none.txt") }, -1).Single();
+				Assert.Equal(s.Path("none.txt"), missing.Name);
+				Assert.Equal(StatusType.DoesNotExist, missing.Status);
 			}
 		}
 

@@ -125,6 +125,13 @@ namespace Tests
 			return (T)form.Controls.Find(name, true).Single();
 		}
 
+		/// <summary>Chooses the first entry of the box whose text starts with the given text.</summary>
+		public static void Choose(this Form form, string box, string text)
+		{
+			ComboBox combo = form.Find<ComboBox>(box);
+			combo.SelectedIndex = combo.Items.Cast<object>().ToList().FindIndex(i => i.ToString().StartsWith(text));
+		}
+
 		public static void Press(this Form form, string button)
 		{
 			form.Find<Button>(button).PerformClick();

@@ -52,7 +52,7 @@ namespace Microsoft.TeamFoundation.Client
             ServerState s = ServerState.Connect(Name);
             if (s == null)
             {
-                throw new TeamFoundationServiceUnavailableException("TF31002: Unable to connect to " + Name + ": the server is not available.");
+                throw new TeamFoundationServiceUnavailableException("Unable to connect to " + Name + ": the server is not available.");
             }
             var credential = credentials as NetworkCredential;
             if (credential == null || string.IsNullOrEmpty(credential.UserName))
@@ -66,7 +66,7 @@ namespace Microsoft.TeamFoundation.Client
                     (PathUtil.Eq(u, given) || (string.IsNullOrEmpty(credential.Domain) && PathUtil.Eq(u.Substring(u.IndexOf('\\') + 1), given))));
                 if (user == null)
                 {
-                    throw new UnauthorizedAccessException("TF30063: The user name or password of " + given + " was refused by " + Name + ".");
+                    throw new UnauthorizedAccessException("The user name or password of " + given + " was refused by " + Name + ".");
                 }
             }
             state = s;

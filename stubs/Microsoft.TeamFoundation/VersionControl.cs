@@ -289,7 +289,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 WorkspaceState ws = State.Workspaces.FirstOrDefault(w => PathUtil.Eq(w.Name, workspaceName) && PathUtil.Eq(w.Owner, workspaceOwner));
                 if (ws == null)
                 {
-                    throw new WorkspaceNotFoundException("TF14061: The workspace " + workspaceName + ";" + workspaceOwner + " does not exist.");
+                    throw new WorkspaceNotFoundException("The workspace " + workspaceName + ";" + workspaceOwner + " does not exist.");
                 }
                 return new Workspace(this, ws);
             }
@@ -330,7 +330,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 Item item = server == null ? null : State.Live(server);
                 if (item == null)
                 {
-                    throw new VersionControlException("TF10169: There is no item " + path + " on the server.");
+                    throw new VersionControlException("There is no item " + path + " on the server.");
                 }
                 return item;
             }
@@ -387,7 +387,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             {
                 if (changesetId < 1 || changesetId > State.Changesets.Count)
                 {
-                    throw new VersionControlException("TF14019: The changeset " + changesetId + " does not exist.");
+                    throw new VersionControlException("The changeset " + changesetId + " does not exist.");
                 }
                 return State.Changesets[changesetId - 1];
             }
@@ -456,7 +456,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             WorkspaceState other = S.Workspaces.FirstOrDefault(w => w != ws && w.IsLocal && w.Folders.Any(f => PathUtil.LocalRelative(local, f.LocalItem) == ""));
             if (other != null)
             {
-                throw new WorkingFolderInUseException("TF14028: The working folder " + local + " is already in use by the workspace " + other.Name + ";" + other.Owner + " on computer " + other.Computer + ".");
+                throw new WorkingFolderInUseException("The working folder " + local + " is already in use by the workspace " + other.Name + ";" + other.Owner + " on computer " + other.Computer + ".");
             }
         }
 

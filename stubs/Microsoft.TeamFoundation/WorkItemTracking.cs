@@ -162,7 +162,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             {
                 if (State != record.State && !Type.Transitions.Any(t => PathUtil.Eq(t[0], record.State) && PathUtil.Eq(t[2], State)))
                 {
-                    throw new InvalidOperationException("TF26201: Work item " + Id + " can't be saved: no transition of " + Type.Name +
+                    throw new InvalidOperationException("Work item " + Id + " can't be saved: no transition of " + Type.Name +
                         " leads from state '" + record.State + "' to '" + State + "'.");
                 }
                 record.State = State;
@@ -226,7 +226,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             Match m = Wiql.Match(wiql);
             if (!m.Success)
             {
-                throw new ArgumentException("TF51005: The query can't be read: " + wiql);
+                throw new ArgumentException("The query can't be read: " + wiql);
             }
             var conditions = new List<Func<WorkItemRecord, bool>>();
             for (int i = 0; i < m.Groups["field"].Captures.Count; i++)
@@ -234,7 +234,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 Func<WorkItemRecord, string> field;
                 if (!Fields.TryGetValue(m.Groups["field"].Captures[i].Value, out field))
                 {
-                    throw new ArgumentException("TF51005: The query names an unknown field [" + m.Groups["field"].Captures[i].Value + "]: " + wiql);
+                    throw new ArgumentException("The query names an unknown field [" + m.Groups["field"].Captures[i].Value + "]: " + wiql);
                 }
                 bool equal = m.Groups["op"].Captures[i].Value == "=";
                 string value = m.Groups["value"].Captures[i].Value.Replace("''", "'");
