@@ -183,7 +183,7 @@ namespace Tests
 				WorkItem item = s.WorkItem(1);
 				Assert.Equal("Resolved", item.State);
 				RegisteredLinkType fixedIn = s.WorkItemStore().RegisteredLinkTypes.Single(t => t.Name == "Fixed in Changeset");
-				Assert.True(item.Links.Contains(new ExternalLink(fixedIn, "vstfs:///VersionControl/Changeset/" + changeset)));
+				Assert.Equal(new ExternalLink(fixedIn, "vstfs:///VersionControl/Changeset/" + changeset), item.Links.Single());
 				Assert.Equal("fixed rounding", s.Provider.GetHistory(s.Folder, new List<string> { file }, 1)[0].Message);
 			}
 		}

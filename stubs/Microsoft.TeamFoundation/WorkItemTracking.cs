@@ -74,8 +74,8 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             LinkedArtifactUri = artifactUri;
         }
 
-        public RegisteredLinkType ArtifactLinkType { get; }
-        public string LinkedArtifactUri { get; }
+        internal RegisteredLinkType ArtifactLinkType { get; }
+        internal string LinkedArtifactUri { get; }
         public string Comment { get; set; }
 
         public override bool Equals(object obj)
@@ -90,8 +90,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
     public class LinkCollection : IEnumerable<ExternalLink>
     {
         internal readonly List<ExternalLink> List = new List<ExternalLink>();
-
-        public int Count => List.Count;
 
         public int Add(ExternalLink link)
         {
@@ -111,8 +109,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         readonly List<WorkItem> items;
 
         internal WorkItemCollection(List<WorkItem> items) => this.items = items;
-
-        public int Count => items.Count;
 
         public IEnumerator<WorkItem> GetEnumerator() => items.GetEnumerator();
 
