@@ -54,16 +54,21 @@ namespace Tests
 			using (var s = new Session("props"))
 			{
 				string[] listed = null;
+				bool keptOpen = false;
 				Dialogs.When("PropertiesDialog", form =>
 				{
 					var box = form.Find<ComboBox>("cbeWorkspace");
 					listed = box.Items.Cast<object>().Select(o => o.ToString()).ToArray();
+					box.Text = "";
+					form.Press("sbtnOK");
+					keptOpen = form.DialogResult == DialogResult.None;
 					box.Text = "props-renamed";
 					form.Press("sbtnOK");
 				});
 				Assert.True(s.Provider.HasProperties);
 				s.Provider.SetupProperties(null, s.Settings, true, false);
 				Assert.Contains("props-alice", listed);
+				Assert.True(keptOpen);
 				Assert.Equal("props-renamed", ((TFSProperties)s.Settings.CustomSettings).WorkspaceName);
 			}
 		}

@@ -51,6 +51,29 @@ namespace Tests
 		}
 
 		[Fact]
+		public void CheckOut_OfAFileTheServerDoesNotHoldFailsWithTheServersWarningInTheOutput()
+		{
+			using (var s = new Session("nofile"))
+			{
+				var output = new StringWriter();
+				TextWriter stdout = Console.Out;
+				Console.SetOut(output);
+				IRevisionInfo info;
+				try
+				{
+					info = s.Provider.CheckOut(s.Folder, new List<string> { s.Path("none.txt") }, null, null)[0];
+				}
+				finally
+				{
+					Console.SetOut(stdout);
+				}
+				Assert.False(info.Success);
+				Assert.Equal("Failed to check out", info.Message);
+				Assert.Contains("Team Foundation Server Provider: ", output.ToString());
+			}
+		}
+
+		[Fact]
 		public void CheckIn_ResolvesAConflictByMergeAndRetries()
 		{
 			using (var s = new Session("merge"))
