@@ -69,10 +69,10 @@ namespace Quest.VersionControl.TFS.V11
 
         private void sbtnOK_Click(object sender, EventArgs e)
         {
-            // A workspace needs a name, so the dialog stays open without one.
-            if (this.cbeWorkspace.Text.Trim().Length == 0)
+            // A workspace needs a name, so the dialog closes only with one.
+            if (this.cbeWorkspace.Text.Trim().Length > 0)
             {
-                this.DialogResult = DialogResult.None;
+                this.DialogResult = DialogResult.OK;
             }
         }
 
@@ -118,7 +118,6 @@ namespace Quest.VersionControl.TFS.V11
             // sbtnOK
             // 
             resources.ApplyResources(this.sbtnOK, "sbtnOK");
-            this.sbtnOK.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.sbtnOK.Name = "sbtnOK";
             this.sbtnOK.Click += new System.EventHandler(this.sbtnOK_Click);
             // 

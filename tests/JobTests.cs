@@ -61,9 +61,13 @@ namespace Tests
 					listed = box.Items.Cast<object>().Select(o => o.ToString()).ToArray();
 					box.Text = "";
 					form.Press("sbtnOK");
-					keptOpen = form.DialogResult == DialogResult.None;
-					box.Text = "props-renamed";
-					form.Press("sbtnOK");
+					// A closing dialog is seen only in a later tick.
+					Dialogs.When("PropertiesDialog", again =>
+					{
+						keptOpen = again == form;
+						box.Text = "props-renamed";
+						again.Press("sbtnOK");
+					});
 				});
 				Assert.True(s.Provider.HasProperties);
 				s.Provider.SetupProperties(null, s.Settings, true, false);
