@@ -77,18 +77,23 @@ namespace Tests
 		public void CheckIn_ResolvesAConflictByMergeAndRetries()
 		{
 			using (var s = new Session("merge"))
+			using (var bob = new Session("merge-bob", "DEV\\bob", "bob-pw"))
 			{
-				string file = s.Add("a.txt")[0];
-				s.Provider.CheckOut(s.Folder, new List<string> { file }, null, null);
-				using (var bob = new Session("merge-bob", "DEV\\bob", "bob-pw"))
+				string file = s.Add("a.txt")[0], bobs = bob.Local(s.Folder + "/a.txt");
+				s.Edit(file, "one\ntwo\nthree\n");
+				bob.Provider.UpdateFolder(s.Folder, null);
+				// Different lines: both changes are kept; the same line: yours stays.
+				foreach (string[] edits in new[] { new[] { "ONE\ntwo\nthree\n", "one\ntwo\nTHREE\n", "ONE\ntwo\nTHREE\n" }, new[] { "ONE\nbob\nTHREE\n", "ONE\nalice\nTHREE\n", "ONE\nalice\nTHREE\n" } })
 				{
-					bob.Edit(bob.Local(s.Folder + "/a.txt"), "bob's");
+					s.Provider.CheckOut(s.Folder, new List<string> { file }, null, null);
+					bob.Edit(bobs, edits[0]);
+					File.WriteAllText(file, edits[1]);
+					Assert.True(s.Provider.CheckIn(s.Folder, new List<string> { file }, new ActionOptions("merged"))[0].Success);
+					Assert.Equal(edits[2], File.ReadAllText(file));
+					bob.Provider.UpdateFolder(s.Folder, null);
+					Assert.Equal(edits[2], File.ReadAllText(bobs));
 				}
-				File.WriteAllText(file, "alice's");
-				IRevisionInfo info = s.Provider.CheckIn(s.Folder, new List<string> { file }, new ActionOptions("merged"))[0];
-				Assert.True(info.Success);
-				Assert.Equal(new[] { "merged", "edited", "added" }, s.Provider.GetHistory(s.Folder, new List<string> { file }, -1).Select(r => r.Message));
-				Assert.Equal("alice's", File.ReadAllText(file));
+				Assert.Equal(new[] { "merged", "edited", "merged", "edited", "edited", "added" }, s.Provider.GetHistory(s.Folder, new List<string> { file }, -1).Select(r => r.Message));
 			}
 		}
 

@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Microsoft.TeamFoundation.VersionControl.Client
 {
@@ -714,22 +716,104 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             }
         }
 
-        /// <summary>AcceptMerge (or AcceptYours) keeps the local content and moves the pending change onto the latest version.</summary>
+        /// <summary>
+        /// AcceptMerge merges the local file with the latest version by lines (see Merge); where both changed
+        /// the same lines differently and the resolution isn't forced, the conflict stays and the file is left
+        /// alone. AcceptYours keeps the local content. The pending change moves onto the latest version.
+        /// </summary>
         public void ResolveConflict(Conflict conflict)
         {
             lock (S)
             {
                 PendingChange pending = FindPending(conflict.ServerItem);
                 Item latest = S.Live(conflict.ServerItem);
-                if (conflict.Resolution == Resolution.None || ws.Conflicts.RemoveAll(x => PathUtil.Eq(x.ServerItem, conflict.ServerItem)) == 0)
+                if (conflict.Resolution == Resolution.None || !ws.Conflicts.Any(x => PathUtil.Eq(x.ServerItem, conflict.ServerItem)))
                 {
                     return;
                 }
+                if (pending != null && latest != null && conflict.Resolution == Resolution.AcceptMerge)
+                {
+                    string merged = Merge(Lines(Encoding.UTF8.GetString(S.At(pending.ServerItem, pending.Version).Content)),
+                        Lines(Encoding.UTF8.GetString(latest.Content)), Lines(File.ReadAllText(pending.LocalItem)), conflict.IsForced);
+                    if (merged == null)
+                    {
+                        return;
+                    }
+                    File.WriteAllText(pending.LocalItem, merged);
+                }
+                ws.Conflicts.RemoveAll(x => PathUtil.Eq(x.ServerItem, conflict.ServerItem));
                 if (pending != null && latest != null)
                 {
                     pending.Version = ws.Have[latest.ServerItem] = latest.ChangesetId;
                 }
             }
+        }
+
+        /// <summary>The text's lines, each with its line end.</summary>
+        static string[] Lines(string text) => Regex.Split(text, "(?<=\n)").Where(l => l.Length > 0).ToArray();
+
+        /// <summary>
+        /// A three-way merge: between the lines that both sides kept from the base, a stretch that only one
+        /// side changed takes that side's lines; one that both changed differently takes yours when forced,
+        /// else there is no merge (null).
+        /// </summary>
+        static string Merge(string[] baseLines, string[] theirs, string[] yours, bool forced)
+        {
+            int[] inTheirs = Match(baseLines, theirs), inYours = Match(baseLines, yours);
+            var merged = new StringBuilder();
+            for (int i = 0, t = 0, y = 0; i <= baseLines.Length; )
+            {
+                int j = i;
+                while (j < baseLines.Length && (inTheirs[j] < 0 || inYours[j] < 0))
+                {
+                    j++;
+                }
+                int tEnd = j < baseLines.Length ? inTheirs[j] : theirs.Length, yEnd = j < baseLines.Length ? inYours[j] : yours.Length;
+                string was = string.Concat(baseLines.Skip(i).Take(j - i)), their = string.Concat(theirs.Skip(t).Take(tEnd - t)), your = string.Concat(yours.Skip(y).Take(yEnd - y));
+                if (their != was && your != was && your != their && !forced)
+                {
+                    return null;
+                }
+                merged.Append(their == was || your != was ? your : their);
+                if (j < baseLines.Length)
+                {
+                    merged.Append(baseLines[j]);
+                }
+                i = j + 1;
+                t = tEnd + 1;
+                y = yEnd + 1;
+            }
+            return merged.ToString();
+        }
+
+        /// <summary>For each line of a, the line of b that a longest common subsequence pairs it with, else -1.</summary>
+        static int[] Match(string[] a, string[] b)
+        {
+            var lcs = new int[a.Length + 1, b.Length + 1];
+            for (int i = a.Length - 1; i >= 0; i--)
+            {
+                for (int j = b.Length - 1; j >= 0; j--)
+                {
+                    lcs[i, j] = a[i] == b[j] ? lcs[i + 1, j + 1] + 1 : Math.Max(lcs[i + 1, j], lcs[i, j + 1]);
+                }
+            }
+            int[] match = Enumerable.Repeat(-1, a.Length).ToArray();
+            for (int i = 0, j = 0; i < a.Length && j < b.Length; )
+            {
+                if (a[i] == b[j])
+                {
+                    match[i++] = j++;
+                }
+                else if (lcs[i + 1, j] >= lcs[i, j + 1])
+                {
+                    i++;
+                }
+                else
+                {
+                    j++;
+                }
+            }
+            return match;
         }
 
         /// <summary>Undoes pending changes: an edit's or a delete's items come back at the workspace's versions, read-only.</summary>
