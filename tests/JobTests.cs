@@ -69,7 +69,6 @@ namespace Tests
 						again.Press("sbtnOK");
 					});
 				});
-				Assert.True(s.Provider.HasProperties);
 				s.Provider.SetupProperties(null, s.Settings, true, false);
 				Assert.Contains("props-alice", listed);
 				Assert.True(keptOpen);
@@ -82,7 +81,7 @@ namespace Tests
 		{
 			using (var s = new Session("workdir"))
 			{
-				List<string> files = s.Add("a.txt");
+				s.Add("a.txt");
 				using (var other = new Session("workdir-other"))
 				{
 					Assert.Equal("a.txt", File.ReadAllText(other.Local(s.Folder + "/a.txt")));

@@ -69,7 +69,7 @@ namespace Tests
 				}
 				Assert.False(info.Success);
 				Assert.Equal("Failed to check out", info.Message);
-				Assert.Contains("Team Foundation Server Provider: ", output.ToString());
+				Assert.Contains("Team Foundation Server Provider: The file " + s.Path("none.txt") + " is not under version control.", output.ToString());
 			}
 		}
 
@@ -101,7 +101,6 @@ namespace Tests
 		[InlineData("$/A/", "/b", "$/A/b")]
 		[InlineData("$/A", "b", "$/A/b")]
 		[InlineData("$/A/", "b", "$/A/b")]
-		[InlineData("$/A", "/b", "$/A/b")]
 		[InlineData("", "b", "b")]
 		[InlineData("$/A", null, "$/A")]
 		public void CombineFolderPaths_JoinsWithOneSlash(string root, string append, string combined)

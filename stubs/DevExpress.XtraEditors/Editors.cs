@@ -2,7 +2,6 @@
 // subclasses of the Windows Forms controls holding only the members that the plug-in's dialogs
 // (CheckInDialog, PropertiesDialog) and the host stand-in's dialogs use. It is not the real library.
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
@@ -12,56 +11,33 @@ namespace DevExpress.XtraEditors.Controls
 {
 	public enum ButtonPredefines
 	{
-		Glyph,
-		Close,
-		Right,
-		Left,
-		Up,
-		Down,
-		OK,
-		Plus,
-		Minus,
-		Ellipsis,
-		Delete,
 		Combo
 	}
 
 	public enum TextEditStyles
 	{
 		Standard,
-		DisableTextEditor,
-		HideTextEditor
+		DisableTextEditor
 	}
 
 	public enum BorderStyles
 	{
 		Default,
-		NoBorder,
-		Simple,
-		Flat,
-		HotFlat,
-		UltraFlat,
-		Style3D
+		NoBorder
 	}
 
-	/// <summary>A button of an editor; only its kind is kept, the combo box draws its own arrow.</summary>
+	/// <summary>A button of an editor; nothing is kept, the combo box draws its own arrow.</summary>
 	public class EditorButton
 	{
 		public EditorButton(ButtonPredefines kind)
 		{
-			Kind = kind;
 		}
-
-		public ButtonPredefines Kind { get; private set; }
 	}
 
 	public class EditorButtonCollection
 	{
-		private readonly List<EditorButton> buttons = new List<EditorButton>();
-
 		public void AddRange(EditorButton[] items)
 		{
-			buttons.AddRange(items);
 		}
 	}
 

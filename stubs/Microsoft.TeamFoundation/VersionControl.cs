@@ -14,9 +14,9 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
     public enum RecursionType { None, OneLevel, Full }
     public enum ItemType { Any, Folder, File }
     public enum DeletedState { NonDeleted, Deleted, Any }
-    public enum LockLevel { None, Checkin, CheckOut, Unchanged }
+    public enum LockLevel { None }
     public enum Resolution { None, AcceptMerge, AcceptYours }
-    public enum WebServiceLevel { Unknown, PreTfs2010, Tfs2010, Tfs2012 }
+    public enum WebServiceLevel { PreTfs2010, Tfs2010, Tfs2012 }
     [Flags] public enum GetOptions { None = 0, Overwrite = 1, GetAll = 2 }
     [Flags] public enum ChangeType { None = 0, Add = 1, Edit = 2, Delete = 4 }
 
@@ -202,7 +202,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
     public class PendingSet
     {
-        public string Name { get; internal set; }
         public string OwnerName { get; internal set; }
         public PendingChange[] PendingChanges { get; internal set; }
     }
@@ -234,13 +233,10 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
     public class GettingEventArgs : EventArgs
     {
-        public string ServerItem { get; internal set; }
-        public string TargetLocalItem { get; internal set; }
     }
 
     public class PendingChangeEventArgs : EventArgs
     {
-        public PendingChange PendingChange { get; internal set; }
     }
 
     public class ExceptionEventArgs : EventArgs
@@ -252,8 +248,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
     public class ConflictEventArgs : EventArgs
     {
-        public string ServerItem { get; internal set; }
-        public string Message { get; internal set; }
     }
 
     /// <summary>The version-control service of one connection: its user, the server's workspaces, items and history.</summary>
@@ -276,13 +270,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public event ExceptionEventHandler NonFatalError;
         public event ConflictEventHandler Conflict;
 
-        internal void OnGetting(string serverItem, string localItem) => Getting?.Invoke(this, new GettingEventArgs { ServerItem = serverItem, TargetLocalItem = localItem });
-
-        internal void OnNewPendingChange(PendingChange change) => NewPendingChange?.Invoke(this, new PendingChangeEventArgs { PendingChange = change });
-
         internal void OnNonFatalError(Workspace workspace, string message) => NonFatalError?.Invoke(this, new ExceptionEventArgs { Workspace = workspace, Failure = new Failure { Message = message } });
-
-        internal void OnConflict(string serverItem, string message) => Conflict?.Invoke(this, new ConflictEventArgs { ServerItem = serverItem, Message = message });
 
         public Workspace GetWorkspace(string workspaceName, string workspaceOwner)
         {
@@ -367,14 +355,13 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 {
                     throw new ItemNotMappedException("There is no working folder mapping for " + path + ".");
                 }
-                int from = versionFrom == null ? 0 : Math.Min(versionFrom.Limit, State.Changesets.Count);
                 int to = versionTo == null ? int.MaxValue : versionTo.Limit;
                 var result = new List<Changeset>();
                 for (int i = State.Changesets.Count - 1; i >= 0 && result.Count < maxCount; i--)
                 {
                     Changeset c = State.Changesets[i];
                     Change[] changes = c.Changes.Where(x => PathUtil.Under(x.Item.ServerItem, server, recursion)).ToArray();
-                    if (changes.Length > 0 && c.ChangesetId >= from && c.ChangesetId <= to && (user == null || PathUtil.Eq(c.Committer, user)))
+                    if (changes.Length > 0 && c.ChangesetId <= to)
                     {
                         result.Add(new Changeset { ChangesetId = c.ChangesetId, Committer = c.Committer, Comment = c.Comment, CreationDate = c.CreationDate, Changes = includeChanges ? changes : new Change[0] });
                     }
@@ -526,9 +513,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         void Pend(string server, string local, ChangeType changeType, int version, ItemType itemType)
         {
-            var change = new PendingChange { ServerItem = server, LocalItem = local, ChangeType = changeType, Version = version, ItemType = itemType, CreationDate = DateTime.Now };
-            ws.Pending.Add(change);
-            vcs.OnNewPendingChange(change);
+            ws.Pending.Add(new PendingChange { ServerItem = server, LocalItem = local, ChangeType = changeType, Version = version, ItemType = itemType, CreationDate = DateTime.Now });
         }
 
         /// <summary>Pends edits on files this workspace has got (an item already pending counts) and makes them writable.</summary>
@@ -551,12 +536,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         /// <summary>Pends adds of local files or folders (or a folder named by its server path) that the server doesn't hold.</summary>
         public int PendAdd(string[] filePaths, bool recursive)
         {
-            IEnumerable<string> paths = filePaths;
-            if (recursive)
-            {
-                paths = filePaths.SelectMany(p => Directory.Exists(p) ? new[] { p }.Concat(Directory.GetFileSystemEntries(p, "*", SearchOption.AllDirectories)) : new[] { p });
-            }
-            return PendEach(paths, path =>
+            return PendEach(filePaths, path =>
             {
                 string server = ws.ToServer(path), local = ws.ToLocal(server);
                 bool folder = Directory.Exists(local) || (PathUtil.IsServerPath(path) && !File.Exists(local));
@@ -608,15 +588,14 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             lock (S) return ChangesOn(ws, Roots(items), recursion);
         }
 
-        /// <summary>The pending changes on these items in every workspace on the server (any computer); null filters match any.</summary>
+        /// <summary>The pending changes on these items in every workspace on the server (any computer).</summary>
         public PendingSet[] QueryPendingSets(string[] items, RecursionType recursion, string queryWorkspaceName, string queryUserName, bool includeDownloadInfo)
         {
             lock (S)
             {
                 List<string> roots = Roots(items);
                 return S.Workspaces
-                    .Where(w => (queryWorkspaceName == null || PathUtil.Eq(w.Name, queryWorkspaceName)) && (queryUserName == null || PathUtil.Eq(w.Owner, queryUserName)))
-                    .Select(w => new PendingSet { Name = w.Name, OwnerName = w.Owner, PendingChanges = ChangesOn(w, roots, recursion) })
+                    .Select(w => new PendingSet { OwnerName = w.Owner, PendingChanges = ChangesOn(w, roots, recursion) })
                     .Where(s => s.PendingChanges.Length > 0).ToArray();
             }
         }
@@ -657,7 +636,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     ws.Conflicts.RemoveAll(x => conflicts.Any(n => PathUtil.Eq(n.ServerItem, x.ServerItem)));
                     ws.Conflicts.AddRange(conflicts);
                     string message = "The check-in has conflicts: " + string.Join(", ", conflicts.Select(x => x.ServerItem)) + " changed on the server since they were got.";
-                    conflicts.ForEach(x => vcs.OnConflict(x.ServerItem, message));
                     throw new CheckinException(message, conflicts.ToArray());
                 }
 
@@ -712,7 +690,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             lock (S)
             {
                 List<string> roots = Roots(pathFilters);
-                return ws.Conflicts.Where(x => roots.Any(r => PathUtil.Under(x.ServerItem, r, recursive ? RecursionType.Full : RecursionType.None))).ToArray();
+                return ws.Conflicts.Where(x => roots.Any(r => PathUtil.Eq(x.ServerItem, r))).ToArray();
             }
         }
 
@@ -925,7 +903,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                         {
                             ws.Have[p] = item.ChangesetId;
                         }
-                        vcs.OnGetting(p, local);
                     }
                 }
                 return new GetStatus { Failures = failures.ToArray() };
