@@ -712,7 +712,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 if (pending != null && latest != null && conflict.Resolution == Resolution.AcceptMerge)
                 {
                     string merged = Merge(Lines(Encoding.UTF8.GetString(S.At(pending.ServerItem, pending.Version).Content)),
-                        Lines(Encoding.UTF8.GetString(latest.Content)), Lines(File.ReadAllText(pending.LocalItem)), conflict.IsForced);
+                        Lines(Encoding.UTF8.GetString(latest.Content)), Lines(Encoding.UTF8.GetString(File.ReadAllBytes(pending.LocalItem))), conflict.IsForced);
                     if (merged == null)
                     {
                         return;
