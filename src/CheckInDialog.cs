@@ -246,9 +246,9 @@ namespace Quest.VersionControl.TFS.V11
                         typeof(CheckInDialog), "{0} [{1}, {2}]",
                             item.Title, item.Type.Name, item.State),
                         item));
-                    // Compares by reference, so the earlier work item is reselected only if the
-                    // query returns the same object instance.
-                    if (item == workItem)
+                    // Compares by id, so the earlier work item is reselected though the query
+                    // returns new objects.
+                    if (workItem != null && item.Id == workItem.Id)
                     {
                         selectedWorkItemIndex = index;  
                     }

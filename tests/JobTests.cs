@@ -178,11 +178,14 @@ namespace Tests
 				{
 					form.Choose("cbeQueries", "Active Bugs");
 					form.Choose("cbeWorkItems", "Totals are rounded wrong");
-					form.Choose("cbeActions", "Microsoft.VSTS.Actions.Checkin");
+					// The action is typed, not chosen from the list.
+					form.Find<ComboBox>("cbeActions").Items.Clear();
+					form.Find<ComboBox>("cbeActions").Text = "Microsoft.VSTS.Actions.Checkin";
 					form.Find<TextBox>("meComment").Text = "fixed rounding";
 					form.Press("sbtnOK");
 				});
 				IActionOptions options = s.Provider.CommitPrompt("Check in", new List<ICommitItemInfo> { new CommitItemInfo(file) });
+				Assert.Equal("Microsoft.VSTS.Actions.Checkin", options.Data.GetType().GetField("Action").GetValue(options.Data));
 				IRevisionInfo info = s.Provider.CheckIn(s.Folder, new List<string> { file }, options)[0];
 				Assert.Equal(StatusType.CheckedIn, info.Status);
 				Assert.True(new FileInfo(file).IsReadOnly);
