@@ -737,7 +737,7 @@ namespace Quest.VersionControl.TFS.V11
                 var currentRevision = Info(folder, pending.LocalItem, false, Util.GetString(typeof(TFSProvider), "File already checked out by the user {0}.", pending.pendingSet.OwnerName));
                 if (currentRevision.Status == StatusType.Normal)
                 {
-                    currentRevision.Status = StatusType.CheckedOut;
+                    currentRevision.Status = StatusType.CheckedOutByOther;
                 }
 
                 lowerDictionary[lowerLocalItem] = currentRevision;
@@ -746,8 +746,9 @@ namespace Quest.VersionControl.TFS.V11
 
             string[] filesArray = lowerFiles.ToArray();
 
-            // PendEdit returns how many edits it pended. A count lower than the number of files
-            // means some local paths could not be pended as they are.
+            // PendEdit returns how many of the paths have a pending edit, those pended before
+            // included, so each retry's count stands alone. A count lower than the number of
+            // files means some local paths could not be pended as they are.
             int changes = workspace.PendEdit(filesArray, RecursionType.None);
             // check for failure
             bool computeResults = true;
@@ -757,13 +758,13 @@ namespace Quest.VersionControl.TFS.V11
 
                 // recalculate array
                 for (int i = 0; i < filesArray.Length; i++) filesArray[i] = workspace.TryGetServerItemForLocalItem(filesArray[i]);
-                changes = changes + workspace.PendEdit(lowerFiles.ToArray(), RecursionType.None);
+                changes = workspace.PendEdit(filesArray, RecursionType.None);
 
                 if (changes != filesArray.Length)
                 {
                     // try refresh again
                     workspace.Get();
-                    if (changes + workspace.PendEdit(filesArray, RecursionType.None) != filesArray.Length)
+                    if (workspace.PendEdit(filesArray, RecursionType.None) != filesArray.Length)
                     {
                         // Once computeResults is false, any file that has no entry in
                         // lowerDictionary is reported as "Failed to check out".
@@ -921,8 +922,8 @@ namespace Quest.VersionControl.TFS.V11
             else
             {
                 // Undo returns how many changes it reverted. If any one of them was not reverted,
-                // every file is reported through the "no pending changes" message, though still
-                // marked as a success.
+                // every file is reported through the "no pending changes" message, and a file that
+                // had a pending change is then marked as a failure.
                 bool result = workspace.Undo(pendingChanges) == pendingChanges.Length;
                 foreach (string fileName in files)
                 {
@@ -938,13 +939,13 @@ namespace Quest.VersionControl.TFS.V11
                     RevisionInfo rev;
                     if (pc == null || result == false)
                     {
-                        rev = Info(folder, fileName, true, Util.GetString(typeof (TFSProvider), "No pending changes on \"{0}\"", fileName));
+                        rev = Info(folder, fileName, pc == null, Util.GetString(typeof (TFSProvider), "No pending changes on \"{0}\"", fileName));
                     }
                     else
                     {
                         rev = InfoSuccess(pc);
                     }
-                    if (rev.Status == StatusType.Normal)
+                    if (rev.Status == StatusType.Normal && rev.Success)
                     {
                         rev.Status = StatusType.CheckedIn;
                     }
@@ -1020,8 +1021,8 @@ namespace Quest.VersionControl.TFS.V11
                 // the link below only ever gets an id that a successful CheckIn returned.
                 Int32 changeSetId=0;
                 // Retries the check-in after forcing an AcceptMerge resolution on each conflict in
-                // the workspace. It exits only on success or by rethrowing, so if a conflict comes
-                // back on every pass the loop never ends.
+                // the workspace. It exits only on success or by rethrowing, and a conflict that the
+                // forced merge leaves unresolved is rethrown, since every retry would fail on it.
                 do
                 {
                     try
@@ -1075,6 +1076,14 @@ namespace Quest.VersionControl.TFS.V11
                             conflict.Resolution = Microsoft.TeamFoundation.VersionControl.Client.Resolution.AcceptMerge;
                             conflict.IsForced = true;
                             workspace.ResolveConflict(conflict);
+                        }
+                        if (workspace.QueryConflicts(pendingChangeFiles, false).Length > 0)
+                        {
+                            if (data != null && data.WorkItem != null)
+                            {
+                                data.WorkItem.Reset();
+                            }
+                            throw;
                         }
                         continue;
                     }
@@ -1293,7 +1302,7 @@ namespace Quest.VersionControl.TFS.V11
 					var serverFile = workspace.TryGetServerItemForLocalItem(file);
                     // FileExists caches its answers until ClearCache runs, so a file added on the
                     // server after the first query can be reported as missing until then.
-                    if (FileExists(serverFile))
+                    if (serverFile != null && FileExists(serverFile))
 					{
                         var results = versionControl.QueryHistory(file, Microsoft.TeamFoundation.VersionControl.Client.VersionSpec.Latest, 0, Microsoft.TeamFoundation.VersionControl.Client.RecursionType.None, null, null, null, (count == -1) ? int.MaxValue : count, true, false);
 						RevisionInfo first = null;
@@ -1743,9 +1752,7 @@ namespace Quest.VersionControl.TFS.V11
                     {
                         r.Status = Quest.VersionControl.Common.StatusType.Latest;
                     }
-                    // Path.GetDirectoryName turns '/' into '\', so Folder comes back as, for
-                    // example, "$\A\b" and not as a server path.
-                    r.Folder = Path.GetDirectoryName(item.TargetServerItem);
+                    r.Folder = item.TargetServerItem.Substring(0, item.TargetServerItem.LastIndexOf('/'));
                     if (item.LocalItem != null)
                     {
                         r.Name = item.LocalItem;

@@ -55,18 +55,21 @@ namespace Tests
 		{
 			using (var s = new Session("nofile"))
 			{
+				string file = s.Add("a.txt")[0];
 				var output = new StringWriter();
 				TextWriter stdout = Console.Out;
 				Console.SetOut(output);
-				IRevisionInfo info;
+				List<IRevisionInfo> results;
 				try
 				{
-					info = s.Provider.CheckOut(s.Folder, new List<string> { s.Path("none.txt") }, null, null)[0];
+					results = s.Provider.CheckOut(s.Folder, new List<string> { file, s.Path("none.txt") }, null, null);
 				}
 				finally
 				{
 					Console.SetOut(stdout);
 				}
+				Assert.True(results[0].Success);
+				IRevisionInfo info = results[1];
 				Assert.False(info.Success);
 				Assert.Equal("Failed to check out", info.Message);
 				Assert.Contains("Team Foundation Server Provider: The file " + s.Path("none.txt") + " is not under version control.", output.ToString());
