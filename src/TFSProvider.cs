@@ -852,7 +852,7 @@ namespace Quest.VersionControl.TFS.V11
         public List<IRevisionInfo> CheckIn(string folder, List<string> files, IActionOptions options)
         {
             CheckWorkspace();
-            List<IRevisionInfo> retuleList = new List<IRevisionInfo>();
+            List<IRevisionInfo> resultList = new List<IRevisionInfo>();
             // A pending edit is added first so that files never checked out are still included.
             // GetPendingChanges then gathers every change on these files, whatever its type.
             workspace.PendEdit(files.ToArray(), RecursionType.None);
@@ -886,7 +886,7 @@ namespace Quest.VersionControl.TFS.V11
                 {
                     rev.Status = StatusType.CheckedIn;
                 }
-                retuleList.Add(rev);
+                resultList.Add(rev);
             }
             // keep the files checked out after the check in
             if (options != null && options.KeepCheckedOut)
@@ -896,7 +896,7 @@ namespace Quest.VersionControl.TFS.V11
                 Commit(null, null);
                 return CheckOut(folder, files, null, options);
             }
-            return retuleList;
+            return resultList;
         }
 
         /// <summary>
@@ -910,13 +910,13 @@ namespace Quest.VersionControl.TFS.V11
             CheckWorkspace();
             Commit(null, null);
             PendingChange[] pendingChanges = workspace.GetPendingChanges(files.ToArray(), RecursionType.None);
-            List<IRevisionInfo> retuleList = new List<IRevisionInfo>();
+            List<IRevisionInfo> resultList = new List<IRevisionInfo>();
             // With nothing pending, every file is reported as a success with no message.
             if (pendingChanges.Length == 0)
             {
                 foreach (string file in files)
                 {
-                    retuleList.Add(Info(folder, file, true, null));
+                    resultList.Add(Info(folder, file, true, null));
                 }
             }
             else
@@ -950,10 +950,10 @@ namespace Quest.VersionControl.TFS.V11
                         rev.Status = StatusType.CheckedIn;
                     }
                     rev.Name = fileName;
-                    retuleList.Add(rev);
+                    resultList.Add(rev);
                 }
             }
-            return retuleList;
+            return resultList;
         }
 
         /// <summary>
@@ -965,7 +965,7 @@ namespace Quest.VersionControl.TFS.V11
         public List<IRevisionInfo> Add(string folder, List<string> files, IActionOptions options)
         {
             CheckWorkspace();
-            List<IRevisionInfo> retuleList = new List<IRevisionInfo>();
+            List<IRevisionInfo> resultList = new List<IRevisionInfo>();
             // The adds are checked in at once by AddChanged, so a file counts as added when it had
             // a pending change before that check-in.
             workspace.PendAdd(files.ToArray(), false);
@@ -987,11 +987,11 @@ namespace Quest.VersionControl.TFS.V11
                 {
                     RevisionInfo rev = InfoSuccess(pc);
                     rev.Status = StatusType.CheckedIn;
-                    retuleList.Add(rev);
+                    resultList.Add(rev);
                 }
                 else
                 {
-                    retuleList.Add(Info(folder, fileName, false, Util.GetString(typeof(TFSProvider), "Failed to add {0}", fileName)));
+                    resultList.Add(Info(folder, fileName, false, Util.GetString(typeof(TFSProvider), "Failed to add {0}", fileName)));
                 }
             }
             // keep the files checked out after the check in
@@ -1000,7 +1000,7 @@ namespace Quest.VersionControl.TFS.V11
                 Commit(null, null);
                 return CheckOut(folder, files, null, options);
             }
-            return retuleList;
+            return resultList;
         }
 
         /// <summary>
