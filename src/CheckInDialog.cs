@@ -288,7 +288,6 @@ namespace Quest.VersionControl.TFS.V11
 
         private void sbtnEditWorkItem_Click(object sender, EventArgs e)
         {
-            WorkItem item = this.workItem;
 		}
 
         private void cbeActions_SelectedIndexChanged(object sender, EventArgs e)

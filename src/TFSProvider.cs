@@ -74,7 +74,7 @@ namespace Quest.VersionControl.TFS.V11
 			}
 			if (settings.CustomSettings == null)
 			{
-				settings.CustomSettings = (ICloneable) new TFSProperties();
+				settings.CustomSettings = new TFSProperties();
 				// no custom settings prompt for them
 				PropertiesDialog.ShowDialog(settings, server, false);
 			}
@@ -606,7 +606,6 @@ namespace Quest.VersionControl.TFS.V11
 		{
 			CheckWorkspace();
             
-			string loadFile = filename;
 			// When outFilename is set and differs from filename, one historical version is
 			// downloaded to outFilename. Otherwise the workspace copy itself is fetched.
 			bool getPreviousVersion =
@@ -671,7 +670,7 @@ namespace Quest.VersionControl.TFS.V11
             else //downloading latest, check out, update, or get
             {
                 Microsoft.TeamFoundation.VersionControl.Client.GetRequest request = 
-                    new Microsoft.TeamFoundation.VersionControl.Client.GetRequest(loadFile, Microsoft.TeamFoundation.VersionControl.Client.RecursionType.None, versionSpec);
+                    new Microsoft.TeamFoundation.VersionControl.Client.GetRequest(filename, Microsoft.TeamFoundation.VersionControl.Client.RecursionType.None, versionSpec);
                 // Overwrite replaces local files even if they are writable.
                 Microsoft.TeamFoundation.VersionControl.Client.GetStatus status = workspace.Get(request, Microsoft.TeamFoundation.VersionControl.Client.GetOptions.Overwrite);
                 if (status.NumFailures > 0)
@@ -814,7 +813,7 @@ namespace Quest.VersionControl.TFS.V11
                     var rev = lowerDictionary[lowerLocalItem];
                     rev.Folder = folder;
                     rev.Name = file;
-                    results.Add(lowerDictionary[lowerLocalItem]);
+                    results.Add(rev);
                 }
                 else
                 {
@@ -1275,7 +1274,6 @@ namespace Quest.VersionControl.TFS.V11
 			{
 				// folder view
 				var results = versionControl.QueryHistory(folder, Microsoft.TeamFoundation.VersionControl.Client.VersionSpec.Latest, 0, Microsoft.TeamFoundation.VersionControl.Client.RecursionType.Full, null, null, null, (count == -1) ? int.MaxValue : count, true, false);
-				RevisionInfo first = null;
 				foreach (object change in results)
 				{
 					var changeSet = change as Microsoft.TeamFoundation.VersionControl.Client.Changeset;
@@ -1288,10 +1286,6 @@ namespace Quest.VersionControl.TFS.V11
 						info.Folder = folder;
 						info.Name = null;
 						revinfos.Add(info);
-						if (first == null)
-						{
-							first = info;
-						}
 					}
 				}
 			}
@@ -1406,8 +1400,7 @@ namespace Quest.VersionControl.TFS.V11
             if (wf == null && folder.LastIndexOf('/') == 1)
             {
                 //then this is a team project - create new folder;
-                var info = Info(folder, null, false, Util.GetString(typeof(TFSProvider), "Unable to create version control folder \"{0}\".  If you are trying to create a new Team Project please contact your Team Foundation Server administrator.", folder));
-                return info;
+                return Info(folder, null, false, Util.GetString(typeof(TFSProvider), "Unable to create version control folder \"{0}\".  If you are trying to create a new Team Project please contact your Team Foundation Server administrator.", folder));
             }
             if (wf == null)
             {
@@ -1454,19 +1447,17 @@ namespace Quest.VersionControl.TFS.V11
             int changed = workspace.PendAdd(folder);
             if (changed == 1)
             {
-                string serverFolder = folder;
                 int changeSetId = 0;
-                Microsoft.TeamFoundation.VersionControl.Client.PendingChange[] pendingChanges = workspace.GetPendingChanges(serverFolder, Microsoft.TeamFoundation.VersionControl.Client.RecursionType.Full);
+                Microsoft.TeamFoundation.VersionControl.Client.PendingChange[] pendingChanges = workspace.GetPendingChanges(folder, Microsoft.TeamFoundation.VersionControl.Client.RecursionType.Full);
                 if (pendingChanges.Length > 0)
                 {
                     changeSetId = workspace.CheckIn(pendingChanges, Util.GetString(typeof(TFSProvider), "Added folder {0}", folder));
                 }
                 else
                 {
-                    return Info(folder, null, false, Util.GetString(typeof(TFSProvider), "Failed to add folder \"{0}\" no pending changes", serverFolder));
+                    return Info(folder, null, false, Util.GetString(typeof(TFSProvider), "Failed to add folder \"{0}\" no pending changes", folder));
                 }
-                var info = Info(folder, null, true, Util.GetString(typeof(TFSProvider), "Added folder \"{0}\", change set \"{1}\"", serverFolder, changeSetId));
-                return info;
+                return Info(folder, null, true, Util.GetString(typeof(TFSProvider), "Added folder \"{0}\", change set \"{1}\"", folder, changeSetId));
             }
             return Info(folder, null, false, Util.GetString(typeof(TFSProvider), "Failed to add folder \"{0}\", folder may already exist", folder));
         }
