@@ -577,7 +577,7 @@ namespace Quest.VersionControl.TFS.V11
 						theFolder.ItemType == Microsoft.TeamFoundation.VersionControl.Client.ItemType.Folder)
 					{
 						// Returns the child names relative to folder. For example, with "$/A" and
-						// the child "$/A/b", Substring(3) gives "b".
+						// the child "$/A/b", Substring(4) gives "b".
 						if (folder.EndsWith("/"))
 						{
 							folders.Add(theFolder.ServerItem.Substring(folder.Length));
