@@ -384,7 +384,7 @@ namespace Quest.VersionControl.TFS.V11
             if (!String.IsNullOrEmpty(settings.Username))
             {
                 // A name with no '\' is passed as a plain user name. Otherwise split[0] is passed
-                // as the user name and the remaining parts, joined again with '\', as the domain.
+                // as the domain and the remaining parts, joined again with '\', as the user name.
                 string[] split = settings.Username.Split(new[] { '\\' });
                 if (split.Length <= 1)
                 {
@@ -394,15 +394,15 @@ namespace Quest.VersionControl.TFS.V11
                 }
                 else
                 {
-                    string userName = split[0];
-                    string domain = split[1];
+                    string domain = split[0];
+                    string userName = split[1];
                     for (int i = 2; i < split.Length; i++)
                     {
-                        domain = domain + "\\" + split[i];
+                        userName = userName + "\\" + split[i];
                     }
                     server = new Microsoft.TeamFoundation.Client.TeamFoundationServer(
                         settings.Server,
-                        new System.Net.NetworkCredential(domain, Util.Decrypt(settings.Password), userName));
+                        new System.Net.NetworkCredential(userName, Util.Decrypt(settings.Password), domain));
                 }
             }
             else
